@@ -55,7 +55,7 @@ def value(kind, v):
 	return b'\0' if v is None else b'\x08' + struct.pack('<q' if kind is int else '<d', v)
 
 
-def run(db, sql, parameters, kind):
+def run(db, sql, parameters, done_token):
 	out = b''
 	for statement in sql.replace('SCOPE_IDENTITY()', 'last_insert_rowid()').split(';'):
 		assignment = re.match(r'\s*SET @(\w+) = (.*)', statement, re.I | re.S)
@@ -69,7 +69,7 @@ def run(db, sql, parameters, kind):
 				out += b'\x81' + struct.pack('<H', len(kinds)) + b''.join(b'\0\0\0\0\x01\0' + TYPE_INFO[kind]
 					+ b_varchar(column[0]) for kind, column in zip(kinds, cursor.description))
 				out += b''.join(b'\xd1' + b''.join(map(value, kinds, row)) for row in rows)
-			out += done(kind, 0x11, len(rows) if cursor.description else cursor.rowcount)
+			out += done(done_token, 0x11, len(rows) if cursor.description else cursor.rowcount)
 	return out
 
 
