@@ -49,10 +49,12 @@ TYPE_INFO = {int: b'\x26\x08', float: b'\x6d\x08', str: b'\xe7\x40\x1f' + COLLAT
 
 
 def value(kind, v):
+	if v is None:
+		return b'\xff\xff' if kind is str else b'\0'
 	if kind is str:
 		text = str(v).encode('utf-16le')
-		return b'\xff\xff' if v is None else struct.pack('<H', len(text)) + text
-	return b'\0' if v is None else b'\x08' + struct.pack('<q' if kind is int else '<d', v)
+		return struct.pack('<H', len(text)) + text
+	return b'\x08' + struct.pack('<q' if kind is int else '<d', v)
 
 
 def run(db, sql, parameters, done_token):
@@ -103,8 +105,9 @@ def rpc(db, request):
 	for ordinal, (name, output, v) in enumerate(parameters):
 		if output:
 			v = named[name[1:]]
+			kind = sql_type([v])
 			out += b'\xac' + struct.pack('<H', ordinal) + b_varchar(name) + b'\x01\0\0\0\0\0\0' \
-				+ TYPE_INFO[sql_type([v])] + value(sql_type([v]), v)
+				+ TYPE_INFO[kind] + value(kind, v)
 	return out + done(0xFE)
 
 
@@ -135,7 +138,7 @@ class Client(socketserver.StreamRequestHandler):
 					out = {1: batch, 3: rpc, 14: transaction}[header[0]](db, message[struct.unpack_from('<I', message)[0]:])
 				except Exception as e:
 					out = token(0xAA, struct.pack('<iBBH', 50000, 1, 16, len(str(e))) + str(e).encode('utf-16le')
-						+ b'\0\0\1\0\0\0') + done(0xFD, 2)
+						+ b_varchar('') * 2 + b'\1\0\0\0') + done(0xFD, 2)
 			message = b''
 			for at in range(0, len(out), 4088):
 				chunk = out[at:at + 4088]
