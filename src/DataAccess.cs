@@ -64,7 +64,7 @@ namespace DataAccess
 			int requestedQty, double unitPrice, double discount)
 		{
 			SqlCommand newOrderMaster, newOrderDetail = new SqlCommand();
-			long newOrderDetailID;
+			long newOrderID;
 
 			// First, create an order record
 			newOrderMaster = setupNewOrderCommand(conn, customerID);
@@ -74,10 +74,10 @@ namespace DataAccess
 				newOrderMaster.ExecuteNonQuery();				
 
 				// Get the OrderID for the newly created order
-				newOrderDetailID = (long) newOrderMaster.Parameters["@iOrderID"].Value;
+				newOrderID = (long) newOrderMaster.Parameters["@iOrderID"].Value;
 
 				// Next insert a new order detail record
-				newOrderDetail = setupNewOrderDetailCommand(conn, newOrderDetailID, productID, unitPrice, requestedQty, discount);
+				newOrderDetail = setupNewOrderDetailCommand(conn, newOrderID, productID, unitPrice, requestedQty, discount);
 				newOrderDetail.ExecuteNonQuery();
 
 				// Returns true on success; every failure reaches the caller as an exception, never
@@ -97,7 +97,7 @@ namespace DataAccess
 			// The detail command starts as an empty command so that the finally block can dispose
 			// it when the master insert fails.
 			SqlCommand newOrderMaster, newOrderDetail = new SqlCommand();
-			long newOrderDetailID;
+			long newOrderID;
 
 			// First, create an order record
 			newOrderMaster = setupNewOrderCommand(conn, customerID);
@@ -109,10 +109,10 @@ namespace DataAccess
 				newOrderMaster.ExecuteNonQuery();				
 
 				// Get the OrderID for the newly created order
-				newOrderDetailID = (long) newOrderMaster.Parameters["@iOrderID"].Value;
+				newOrderID = (long) newOrderMaster.Parameters["@iOrderID"].Value;
 
 				// Next insert a new order detail record
-				newOrderDetail = setupNewOrderDetailCommand(conn, newOrderDetailID, productID, unitPrice, requestedQty, discount);
+				newOrderDetail = setupNewOrderDetailCommand(conn, newOrderID, productID, unitPrice, requestedQty, discount);
 				// This joins the same transaction as the master insert, so the caller can commit
 				// or roll back both rows together.
 				newOrderDetail.Transaction = trans;
