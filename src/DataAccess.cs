@@ -194,7 +194,7 @@ namespace DataAccess
 			// Add parameters
 			newOrderMaster.Parameters.Add("@iOrderID", SqlDbType.BigInt);						
 			newOrderMaster.Parameters["@iOrderID"].Direction = ParameterDirection.Output;
-			newOrderMaster.Parameters.Add("@cCustomerID", (object) customerID);
+			newOrderMaster.Parameters.Add("@cCustomerID", customerID);
 			
 			return newOrderMaster;
 		}
@@ -209,13 +209,13 @@ namespace DataAccess
 			newOrderDetail.CommandType = CommandType.StoredProcedure;			
 
 			// Add parameters
-			newOrderDetail.Parameters.Add("@iOrderID", (object) newOrderID);
-			newOrderDetail.Parameters.Add("@iProductID", (object) productID);
-			// Passing the doubles as objects lets the provider infer the parameter types from the
-			// values.
-			newOrderDetail.Parameters.Add("@mnUnitPrice", (object) unitPrice);
-			newOrderDetail.Parameters.Add("@iQuantity", (object) requestedQty);
-			newOrderDetail.Parameters.Add("@fDiscount", (object) discount);
+			newOrderDetail.Parameters.Add("@iOrderID", newOrderID);
+			newOrderDetail.Parameters.Add("@iProductID", productID);
+			// Passing the doubles without a SqlDbType lets the provider infer the parameter types
+			// from the values.
+			newOrderDetail.Parameters.Add("@mnUnitPrice", unitPrice);
+			newOrderDetail.Parameters.Add("@iQuantity", requestedQty);
+			newOrderDetail.Parameters.Add("@fDiscount", discount);
 						
 			return newOrderDetail;
 		}
